@@ -1,0 +1,16 @@
+using Lordadex.Domain.Competences;
+
+namespace Lordadex.Domain.Application;
+
+public interface IApplicationLetterPromptService
+{
+    string GetSystemInstruction(string language);
+
+    /// <summary>
+    /// Builds the prompt from context, chosen competences and the current draft state.
+    /// </summary>
+    string BuildUserPrompt(
+        ApplicationLetterSuggestionContext context,
+        IReadOnlyList<ApplicationLetterCompetenceOption> selectedCompetence,
+        ApplicationLetterDraftState state);
+}

@@ -1,0 +1,10 @@
+/// path: Lordadex.Domain/Integrations/Webcruiter/WebcruiterConfig.cs
+namespace Lordadex.Domain.Integrations.Webcruiter;
+
+/// <summary>
+/// Defaults to disabled, since Enabled stays false unless configuration sets it.
+/// </summary>
+public sealed class WebcruiterConfig
+{
+    public bool Enabled { get; init; }
+}
