@@ -27,7 +27,7 @@ public static class LicenseCallHomeModuleMapper
                 throw new InvalidOperationException("Enabled modules JSON for Lordadex must contain numeric module values.");
             }
 
-            if (Enum.IsDefined(typeof(ModuleId), value) && (ModuleId)value != ModuleId.None)
+            if (Enum.IsDefined(typeof(ModuleId), value) && (ModuleId)value != ModuleId.Unknown)
             {
                 modules.Add((ModuleId)value);
             }

@@ -26,12 +26,12 @@ public sealed class LicenseCallHomeOptions
     [JsonPropertyName("InstallationIdFileName")]
     public string InstallationIdFileName { get; init; } = "installation-id.json";
 
-    public bool IsActive => Enabled && Mode != LicenseCallHomeMode.Off;
+    public bool IsActive => Enabled && Mode != LicenseCallHomeMode.Disabled;
 
     public bool TryValidate(out IReadOnlyList<LicenseCallHomeConfigIssue> issues)
     {
         var list = new List<LicenseCallHomeConfigIssue>();
-        if (!Enabled || Mode == LicenseCallHomeMode.Off)
+        if (!Enabled || Mode == LicenseCallHomeMode.Disabled)
         {
             issues = list;
             return true;

@@ -127,7 +127,7 @@ public sealed class LicenseFile
             LicenseType = LicenseType,
             ValidUntil = ValidUntil,
             IssuedAtUtc = IssuedAtUtc,
-            EnabledModules = enabledModules.Where(module => module != ModuleId.None).ToList(),
+            EnabledModules = enabledModules.Where(module => module != ModuleId.Unknown).ToList(),
             Signature = Signature,
             ExtensionData = ExtensionData,
         };

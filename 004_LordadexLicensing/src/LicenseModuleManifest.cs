@@ -35,7 +35,7 @@ public static class LicenseModuleManifest
     }
 
     /// <summary>
-    /// Lists every ModuleId except None, ordered by numeric value so the manifest is stable across
+    /// Lists every ModuleId except Unknown, ordered by numeric value so the manifest is stable across
     /// runs regardless of enum declaration order.
     /// </summary>
     public static IReadOnlyList<ManifestModule> GetModules()
@@ -43,7 +43,7 @@ public static class LicenseModuleManifest
         List<ManifestModule> modules = new();
         modules.AddRange(
             Enum.GetValues<ModuleId>()
-                .Where(module => module != ModuleId.None)
+                .Where(module => module != ModuleId.Unknown)
                 .OrderBy(module => (int)module)
                 .Select(module => new ManifestModule(module.ToString(), (int)module)));
         return modules.AsReadOnly();

@@ -117,8 +117,8 @@ public sealed class LicenseRuntimeMessageService
         try
         {
             var request = new LicenseRuntimeMessagesRequest(
-                LicenseId: localLicense.LicenseId!,
-                Application: "Lordadex",
+                LicenseKey: localLicense.LicenseId!,
+                ProductCode: "Lordadex",
                 InstallationId: installationId);
             IReadOnlyList<LicenseRuntimeMessage> messages = await _client
                 .GetMessagesAsync(request, cancellationToken)
