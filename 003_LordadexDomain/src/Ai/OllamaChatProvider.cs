@@ -50,21 +50,21 @@ public sealed class OllamaChatProvider : IAiChatProvider
 
         // Retries only when a schema was sent and the first attempt failed in the way the fallback
         // rule accepts; the retry keeps every other setting and asks only for plain JSON.
-        if (request.OutputSchema is not null && StructuredOutputFallback.ShouldRetryWithoutSchema(result.Success, result.StatusCode))
+        if (request.OutputSchema is not null && StructuredOutputFallback.ShouldRetryWithoutSchema(result.IsSuccess, result.StatusCode))
         {
             var fallbackRequest = providerRequest with { Format = JsonValue.Create("json") };
             result = await OllamaGenerateClient.SendAsync(httpClient, fallbackRequest, cancellationToken).ConfigureAwait(false);
         }
 
         return new AiChatResponse(
-            result.Success,
-            result.Content,
+            result.IsSuccess,
+            result.Response,
             result.StatusCode,
-            result.Success ? null : $"AI request failed with status {result.StatusCode}.",
-            result.FinishReason,
-            result.PromptTokens,
-            result.CompletionTokens,
+            result.IsSuccess ? null : $"AI request failed with status {result.StatusCode}.",
+            result.DoneReason,
+            result.PromptEvalCount,
+            result.EvalCount,
             result.TotalTokens,
-            result.RawResponseBody);
+            result.ResponseBody);
     }
 }

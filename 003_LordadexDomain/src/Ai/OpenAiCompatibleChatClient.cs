@@ -90,7 +90,7 @@ public static class OpenAiCompatibleChatClient
     {
         // The header name is compared ignoring case; only the Azure key header name sends the key
         // raw, and every other name, including null, falls back to a Bearer Authorization header.
-        if (string.Equals(options.ApiKeyHeaderName, AzureApiKeyHeaderName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(options.AuthHeaderName, AzureApiKeyHeaderName, StringComparison.OrdinalIgnoreCase))
         {
             request.Headers.Add(AzureApiKeyHeaderName, options.ApiKey);
             return;
@@ -127,7 +127,7 @@ public static class OpenAiCompatibleChatClient
 
         // The model is left out unless requested and non-blank, which suits endpoints where the
         // deployment in the URL selects the model.
-        if (request.IncludeModel && !string.IsNullOrWhiteSpace(request.Model))
+        if (request.IncludeModelInBody && !string.IsNullOrWhiteSpace(request.Model))
         {
             payload["model"] = request.Model.Trim();
         }

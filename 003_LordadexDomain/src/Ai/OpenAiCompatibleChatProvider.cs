@@ -76,7 +76,7 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
         // Only a schema request is retried, and only once; a failed retry is returned as it
         // stands.
         if (request.OutputSchema is not null &&
-            StructuredOutputFallback.ShouldRetryWithoutSchema(first.Success, first.StatusCode))
+            StructuredOutputFallback.ShouldRetryWithoutSchema(first.IsSuccess, first.StatusCode))
         {
             // The retry keeps every other field and swaps only the format for plain json_object.
             var retryRequest = chatRequest with
@@ -89,15 +89,15 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
         }
 
         return new AiChatResponse(
-            first.Success,
+            first.IsSuccess,
             first.Content,
             first.StatusCode,
-            first.Success ? null : $"AI request failed with status {first.StatusCode}.",
+            first.IsSuccess ? null : $"AI request failed with status {first.StatusCode}.",
             first.FinishReason,
             first.PromptTokens,
             first.CompletionTokens,
             first.TotalTokens,
-            first.RawResponseBody);
+            first.ResponseBody);
     }
 }
 

@@ -74,20 +74,20 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
             // stops before the template is touched.
             if (mappedApplicationTextTags.Count == 0) return Failure(T("ApplicationLetterTemplateMappingMissingText", "Map at least one template field to application text."));
             var content = PopulateTemplate(templateContent, mapped, mappedApplicationTextTags);
-            var result = await _documentsService.ImportAsync(content, displayName, DocumentType.Other, displayName, ct: ct).ConfigureAwait(false);
+            var result = await _documentsService.ImportAsync(content, displayName, DocumentType.ATTACHMENT, displayName, ct: ct).ConfigureAwait(false);
             // An identical file already exists in the archive, so the existing document is linked
             // instead of storing a second copy. The result's last flag marks that reuse.
             if (result.Duplicate)
             {
-                if (result.DocumentId is not { } duplicateDocumentId) return Failure(T("ApplicationLetterDocumentDuplicateMissingId", "The identical document could not be reused."));
-                var duplicateLinked = await _documentsService.LinkDocumentAsync(applicationId, duplicateDocumentId, ApplicationDocumentRole.Letter).ConfigureAwait(false);
+                if (result.ExistingDocumentId is not { } duplicateDocumentId) return Failure(T("ApplicationLetterDocumentDuplicateMissingId", "The identical document could not be reused."));
+                var duplicateLinked = await _documentsService.LinkDocumentAsync(applicationId, duplicateDocumentId, ApplicationDocumentRole.LETTER_USED).ConfigureAwait(false);
                 return duplicateLinked
-                    ? new ApplicationLetterDocumentResult(true, duplicateDocumentId, result.ExistingDocumentDisplayName ?? displayName, true)
+                    ? new ApplicationLetterDocumentResult(true, duplicateDocumentId, result.ExistingDisplayName ?? displayName, true)
                     : Failure(T("ApplicationLetterDocumentLinkFailed", "The document could not be linked to the application."));
             }
 
-            if (!result.Created || result.DocumentId is not { } documentId) return Failure(T("ApplicationLetterDocumentSaveFailed", "The document could not be saved."));
-            var linked = await _documentsService.LinkDocumentAsync(applicationId, documentId, ApplicationDocumentRole.Letter).ConfigureAwait(false);
+            if (!result.Imported || result.ExistingDocumentId is not { } documentId) return Failure(T("ApplicationLetterDocumentSaveFailed", "The document could not be saved."));
+            var linked = await _documentsService.LinkDocumentAsync(applicationId, documentId, ApplicationDocumentRole.LETTER_USED).ConfigureAwait(false);
             // A stored document that cannot be linked is deleted again so no orphan letter is left
             // in the archive.
             if (!linked)

@@ -1,9 +1,5 @@
 using System.Text.Json;
 using Lordadex.Domain.Ai;
-using Lordadex.Domain.Applications;
-using Lordadex.Domain.Competences;
-using Lordadex.Domain.Jobs;
-using Lordadex.Domain.Personal;
 
 namespace Lordadex.Domain.Application;
 

@@ -1,5 +1,3 @@
-using Lordadex.Domain.Applications;
-using Lordadex.Domain.Files;
 
 namespace Lordadex.Domain.Application;
 

@@ -1,4 +1,3 @@
-using Lordadex.Domain.Competences;
 
 namespace Lordadex.Domain.Application;
 

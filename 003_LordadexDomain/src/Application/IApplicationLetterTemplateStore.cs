@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Lordadex.Domain.Files;
 
 namespace Lordadex.Domain.Application;
 

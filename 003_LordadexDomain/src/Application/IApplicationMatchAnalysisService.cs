@@ -1,11 +1,6 @@
 using System.Text.Json;
 using Lordadex.Domain;
 using Lordadex.Domain.Ai;
-using Lordadex.Domain.Applications;
-using Lordadex.Domain.Competences;
-using Lordadex.Domain.Google;
-using Lordadex.Domain.Jobs;
-using Lordadex.Domain.Personal;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lordadex.Domain.Application;

@@ -144,7 +144,7 @@ public class CaseTaskService : BaseService, ICaseTaskService
                 .EnsureCountWithinLimitAsync<CaseTask>(
                     DbFactory,
                     _licenseLimitService,
-                    ModuleId.CaseTasks,
+                    ModuleId.CasesAndTasks,
                     Resource1.MsgTrialLimitReachedCaseTasks,
                     ct)
                 .ConfigureAwait(false);

@@ -53,23 +53,23 @@ public sealed class DashboardService : BaseService, IDashboardService
         await using var db = DbFactory.Create();
 
         var active = await db.Applications.CountAsync(
-            a => a.Outcome != ApplicationOutcome.Active,
+            a => a.Outcome == null,
             ct);
 
         var folg = await db.Applications.CountAsync(
-            a => a.Outcome != ApplicationOutcome.Active
+            a => a.Outcome == null
               && a.UpdatedAtUtc < followUpCutoffUtc,
             ct);
 
         var recent = await db.Applications.CountAsync(
-            a => a.Outcome != ApplicationOutcome.Active
+            a => a.Outcome == null
               && a.UpdatedAtUtc >= updatedCutoffUtc,
             ct);
 
         // Applications with an open dated task are left out here because they already appear
         // through their task rows, which keeps them from being listed twice.
         var foligaApps = await db.Applications.AsNoTracking()
-            .Where(a => a.Outcome != ApplicationOutcome.Active
+            .Where(a => a.Outcome == null
                      && a.UpdatedAtUtc < followUpCutoffUtc
                      && !a.CaseTasks.Any(t => t.CompletedAtUtc == null && t.DueDateUtc != null))
             .OrderBy(a => a.UpdatedAtUtc)

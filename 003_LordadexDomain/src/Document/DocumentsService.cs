@@ -55,7 +55,7 @@ namespace Lordadex.Domain.Document
             await using var db = DbFactory.Create();
             // Both the application and the document must exist. Otherwise the call returns false
             // without writing anything.
-            if (!await db.Set<Application>().AsNoTracking().AnyAsync(x => x.Id == applicationId))
+            if (!await db.Set<Lordadex.Data.Entities.Application>().AsNoTracking().AnyAsync(x => x.Id == applicationId))
             {
                 if (Logger.IsEnabled(LogLevel.Debug))
                 {
@@ -590,7 +590,7 @@ namespace Lordadex.Domain.Document
             string sourceFilePath,
             SnapshotType? snapshotType)
         {
-            if (docType != DocumentType.Snapshot)
+            if (docType != DocumentType.JOB_POSTING_SNAPSHOT)
             {
                 return null;
             }
@@ -600,8 +600,8 @@ namespace Lordadex.Domain.Document
             var resolvedSnapshotType = snapshotType ?? InferSnapshotType(sourceFilePath);
             return resolvedSnapshotType switch
             {
-                SnapshotType.Text => "text/plain",
-                SnapshotType.Html => "text/html",
+                SnapshotType.TEXT => "text/plain",
+                SnapshotType.HTML => "text/html",
                 _ => "application/octet-stream"
             };
         }
@@ -613,14 +613,14 @@ namespace Lordadex.Domain.Document
             {
                 // A file with no extension is treated as media, which maps to
                 // "application/octet-stream".
-                return SnapshotType.Media;
+                return SnapshotType.FILE;
             }
 
             return extension.ToLowerInvariant() switch
             {
-                ".html" or ".htm" => SnapshotType.Html,
-                ".json" or ".txt" or ".xml" or ".csv" or ".log" or ".md" => SnapshotType.Text,
-                _ => SnapshotType.Media
+                ".html" or ".htm" => SnapshotType.HTML,
+                ".json" or ".txt" or ".xml" or ".csv" or ".log" or ".md" => SnapshotType.TEXT,
+                _ => SnapshotType.FILE
             };
         }
 

@@ -42,7 +42,7 @@ namespace Lordadex.Domain.Interviewlog
 
         // Link to application
         [Browsable(false)] public Guid ApplicationId { get; init; }
-        [Browsable(false)] public Application? application { get; set; }
+        [Browsable(false)] public Lordadex.Data.Entities.Application? application { get; set; }
 
         // Display text for linked application (if loaded)
         [Browsable(false)] public string? ApplicationDisplay { get; set; }

@@ -186,7 +186,7 @@ public sealed class NetworkingContactService : BaseService, INetworkingContactSe
             await LicenseLimitGuard.EnsureCountWithinLimitAsync<NetworkingContact>(
                 DbFactory,
                 _licenseLimitService,
-                ModuleId.NetworkingContact,
+                ModuleId.Networking,
                 Resource1.MsgTrialLimitReachedNetworkingContact,
                 ct);
             await using var db = DbFactory.Create();

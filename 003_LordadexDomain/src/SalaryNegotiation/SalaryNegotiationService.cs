@@ -1,7 +1,6 @@
 using Lordadex.Contracts.application;
 using Lordadex.Contracts.salarynegotiation;
 using Lordadex.Data;
-using Lordadex.Domain.Common;
 using Lordadex.Domain.Licensing;
 using Lordadex.Logging;
 using Lordadex.SharedResources;
@@ -152,7 +151,7 @@ public sealed class SalaryNegotiationService : BaseService, ISalaryNegotiationSe
             await LicenseLimitGuard.EnsureCountWithinLimitAsync<Data.Entities.SalaryNegotiation>(
                 DbFactory,
                 _licenseLimitService,
-                Lordadex.Licensing.ModuleId.SalaryNegotiation,
+                Lordadex.Licensing.ModuleId.SalaryAndOfferNegotiation,
                 Resource1.MsgTrialLimitReachedSalaryNegotiation,
                 ct);
 

@@ -24,7 +24,7 @@ public sealed class TimelineService : BaseService, ITimelineService
                 .Where(x => applicationId == null || x.ApplicationId == applicationId)
                 .Select(x => new TimelineItem
                 {
-                    Type = TimelineType.Status,
+                    Type = TimelineType.StageChange,
                     ApplicationId = x.ApplicationId,
                     JobPostingId = null,
                     WhenUtc = x.ChangedAtUtc,
@@ -98,9 +98,11 @@ public sealed class TimelineService : BaseService, ITimelineService
                     JobPostingId = x.JobPostingId,
                     WhenUtc = x.UpdatedAtUtc,
                     Title = "Lønn: " + x.Status,
-                    Details = string.Format("{0}: {1} / {2}: {3}",
+                    Details = string.Format("{0}: {1} / {2}: {3}", new object?[]
+                    {
                         "Tilbud", x.OfferSalaryNok ?? "-",
-                        "Mål", x.TargetSalaryNok ?? "-"),
+                        "Mål", x.TargetSalaryNok ?? "-"
+                    }),
                     Link = null,
                     SourceId = x.Id
                 })

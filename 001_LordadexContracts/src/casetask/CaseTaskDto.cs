@@ -1,0 +1,3 @@
+namespace Lordadex.Contracts.casetask;
+
+public sealed record CaseTaskDto;

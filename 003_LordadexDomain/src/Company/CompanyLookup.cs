@@ -1,0 +1,3 @@
+namespace Lordadex.Domain.Company;
+
+public sealed record CompanyLookup;

@@ -1,0 +1,3 @@
+namespace Lordadex.Domain.Competence;
+
+public sealed record CompetenceRow;

@@ -1,0 +1,5 @@
+namespace Lordadex.Domain.Contact;
+
+public sealed record ContactRow;
+
+public sealed record ContactOption;

@@ -1,0 +1,3 @@
+namespace Lordadex.Domain.CrmActivity;
+
+public sealed record CrmActivityRow;

@@ -1,0 +1,5 @@
+namespace Lordadex.Domain.Jobposting;
+
+public sealed record JobPostingImportResult;
+
+public sealed record JobPostingImportProfileCreationResult;
