@@ -35,8 +35,8 @@ await using (var db = factory.Create())
 
 await new CaseTaskService(factory, limits).CreateCaseTaskAsync(new CaseTask { Id = Guid.NewGuid(), ApplicationId = application.Id, TaskName = "Ring rekrutterer", Status = "Planlagt", DueDateUtc = now.AddDays(1) }, CancellationToken.None);
 await new InterviewLogService(factory).AddAsync(new InterviewLog { Id = Guid.NewGuid(), ApplicationId = application.Id, DateUtc = now.AddDays(-2), Company = posting.Company, RoleTitle = posting.Title, InterviewType = "HR", CreatedAtUtc = now, UpdatedAtUtc = now });
-await new SalaryNegotiationService(factory, limits).AddAsync(new SalaryNegotiation { Id = Guid.NewGuid(), ApplicationId = application.Id, Company = posting.Company, RoleTitle = posting.Title, OfferSalaryNok = "720000", TargetSalaryNok = "750000" });
-await new NetworkingContactService(factory, limits).AddAsync(new NetworkingContact { Id = Guid.NewGuid(), ContactName = "Kari Nordmann", Company = posting.Company, Role = "Rekrutterer" });
+await new SalaryNegotiationService(factory, limits).AddAsync(new SalaryNegotiation { Id = Guid.NewGuid(), ApplicationId = application.Id, Company = posting.Company, RoleTitle = posting.Title, OfferSalaryNok = "720000", TargetSalaryNok = "750000", CreatedAtUtc = now, UpdatedAtUtc = now });
+await new NetworkingContactService(factory, limits).AddAsync(new NetworkingContact { Id = Guid.NewGuid(), ContactName = "Kari Nordmann", Company = posting.Company, Role = "Rekrutterer", CreatedAtUtc = now, UpdatedAtUtc = now });
 
 var dashboard = await new DashboardService(factory).GetSnapshotAsync(now, followUpDays: 7, upcomingDeadlineDays: 7, updatedDays: 14, take: 10);
 Console.WriteLine($"Dashboard: {dashboard.Active} active, {dashboard.FollowUp} to follow up, {dashboard.Recent} recently updated");
