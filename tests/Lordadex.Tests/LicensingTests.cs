@@ -1,3 +1,5 @@
+// The call-home tests below return before the Windows-only state store is touched.
+#pragma warning disable CA1416
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
