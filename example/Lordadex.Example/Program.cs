@@ -17,6 +17,11 @@ var folder = Path.GetDirectoryName(Path.GetFullPath(dbPath))!;
 AppLogger.Initialize(logFilePath: Path.Combine(folder, "lordadex-example.log"), minimumLevel: Microsoft.Extensions.Logging.LogLevel.Warning);
 LordadexDb.EnsureMigrated(dbPath);
 var license = LicenseManager.LoadOrCreate(folder);
+if (LicenseManager.IsExpired(license))
+{
+    Console.Error.WriteLine($"The licence expired on {license.ValidUntil:yyyy-MM-dd}; nothing was added.");
+    return 1;
+}
 Console.WriteLine($"Database: {dbPath}");
 Console.WriteLine($"Licence: {license.LicenseType}, valid until {license.ValidUntil:yyyy-MM-dd}");
 
@@ -50,3 +55,5 @@ foreach (var item in await new TimelineService(factory).GetAsync(application.Id)
 {
     Console.WriteLine($"  {item.WhenUtc:yyyy-MM-dd HH:mm}  {item.Type,-10} {item.Title}  {item.Details}");
 }
+
+return 0;
