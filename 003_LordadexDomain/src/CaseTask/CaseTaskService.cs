@@ -258,11 +258,7 @@ public class CaseTaskService : BaseService, ICaseTaskService
 
     public async Task<Guid> CreateCaseTaskAsync(CaseTask entity)
     {
-        await using var db = DbFactory.Create();
-        // This path sets no timestamps and runs no licence check. The entity is saved exactly as
-        // given, and its Id is read back after the save.
-        db.Set<CaseTask>().Add(entity);
-        await db.SaveChangesAsync();
+        await CreateCaseTaskAsync(entity, CancellationToken.None).ConfigureAwait(false);
         if (Logger.IsEnabled(LogLevel.Information))
         {
             Logger.LogInformation("Created case task {CaseTaskId} via legacy API.", entity.Id);

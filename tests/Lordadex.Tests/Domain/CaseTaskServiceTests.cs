@@ -39,6 +39,7 @@ public class CaseTaskServiceTests
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => service.CreateCaseTaskAsync(NewTask(app.Id, "sixth"), CancellationToken.None));
 
         Assert.Equal(Resource1.MsgTrialLimitReachedCaseTasks, ex.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.CreateCaseTaskAsync(NewTask(app.Id, "older")));
         Assert.Equal(5, (await service.GetCaseTaskListAsync()).Length);
         var stored = await service.GetCaseTaskByIdAsync(first.Id);
         Assert.NotEqual(default, stored!.CreatedAtUtc);
