@@ -53,8 +53,8 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
             var dataValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["ApplicationText"] = draftText.Trim(),
-                ["EmployerName"] = application.JobPosting.Company,
-                ["JobTitle"] = application.JobPosting.Title,
+                ["EmployerName"] = application.JobPosting.Company ?? string.Empty,
+                ["JobTitle"] = application.JobPosting.Title ?? string.Empty,
                 ["SourceProvider"] = application.JobPosting.SourceProvider ?? application.Channel ?? string.Empty,
                 ["ApplicationDate"] = DateTime.Today.ToString("dd.MM.yyyy"),
                 ["Location"] = application.JobPosting.Location ?? string.Empty,

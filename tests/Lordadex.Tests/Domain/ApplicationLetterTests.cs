@@ -110,6 +110,8 @@ public class ApplicationLetterTests
         Assert.Equal("Map at least one template field to application text.", await Failure(app.Id, "text", new Dictionary<string, string> { ["EmployerName"] = "EmployerName" }));
         // The merged letter goes to the encrypted document store, which refuses off Windows.
         Assert.StartsWith("Kunne ikke lagre dokumentet kryptert", await Failure(app.Id, "Hei!\nJeg søker.", none));
+        var bare = await TestSupport.AddApplicationAsync(factory, null, null);
+        Assert.StartsWith("Kunne ikke lagre dokumentet kryptert", await Failure(bare.Id, "Hei!", none));
     }
 
     [Fact]
