@@ -165,7 +165,7 @@ public class CaseTaskService : BaseService, ICaseTaskService
                     item.ApplicationId);
             }
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or DbUpdateException)
         {
             throw;
         }

@@ -277,10 +277,11 @@ namespace Lordadex.Domain.Document
                         ct)
                     .ConfigureAwait(false);
             }
-            catch (InvalidOperationException)
+            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException)
             {
-                // InvalidOperationException carries the limit-reached message and passes through
-                // unchanged. Every other failure is wrapped with the "check failed" message.
+                // InvalidOperationException carries the limit-reached message and, like a
+                // cancellation, passes through unchanged. Every other failure is wrapped with the
+                // "check failed" message.
                 throw;
             }
             catch (Exception ex)

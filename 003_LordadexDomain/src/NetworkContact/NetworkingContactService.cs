@@ -197,7 +197,7 @@ public sealed class NetworkingContactService : BaseService, INetworkingContactSe
                 Logger.LogInformation("Added networking contact {ContactId}.", entity.Id);
             }
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or DbUpdateException)
         {
             throw;
         }

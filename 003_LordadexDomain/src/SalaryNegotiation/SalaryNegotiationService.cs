@@ -173,7 +173,7 @@ public sealed class SalaryNegotiationService : BaseService, ISalaryNegotiationSe
                 }
             }
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or DbUpdateException)
         {
             throw;
         }

@@ -1,6 +1,7 @@
 using Lordadex.Data.Entities;
 using Lordadex.Domain.CaseTask;
 using Lordadex.SharedResources;
+using Microsoft.EntityFrameworkCore;
 
 namespace Lordadex.Tests.Domain;
 
@@ -47,12 +48,13 @@ public class CaseTaskServiceTests
     }
 
     [Fact]
-    public async Task A_task_for_an_unknown_application_fails_the_check_with_its_message()
+    public async Task A_failed_save_or_a_cancelled_create_is_not_reported_as_a_failed_limit_check()
     {
-        var (factory, _) = await TestSupport.NewDbWithApplicationAsync();
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            new CaseTaskService(factory).CreateCaseTaskAsync(NewTask(Guid.NewGuid(), "orphan"), CancellationToken.None));
-        Assert.Equal(Resource1.MsgTrialLimitCheckFailed, ex.Message);
+        var (factory, app) = await TestSupport.NewDbWithApplicationAsync();
+        var service = new CaseTaskService(factory);
+        await Assert.ThrowsAsync<DbUpdateException>(() => service.CreateCaseTaskAsync(NewTask(Guid.NewGuid(), "orphan"), CancellationToken.None));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.CreateCaseTaskAsync(NewTask(app.Id, "late"), new CancellationToken(true)));
+        Assert.Empty(await service.GetCaseTaskListAsync());
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Lordadex.Domain.NetworkContact;
 using Lordadex.Domain.Notes;
 using Lordadex.Domain.SalaryNegotiation;
 using Lordadex.SharedResources;
+using Microsoft.EntityFrameworkCore;
 
 namespace Lordadex.Tests.Domain;
 
@@ -49,6 +50,8 @@ public class RecordServiceTests
         var service = new SalaryNegotiationService(factory);
         var first = new SalaryNegotiation { Id = Guid.NewGuid(), ApplicationId = app.Id, OfferSalaryNok = "700000" };
         await service.AddAsync(first);
+        await Assert.ThrowsAsync<DbUpdateException>(() => service.AddAsync(new SalaryNegotiation { Id = Guid.NewGuid(), ApplicationId = Guid.NewGuid() }));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.AddAsync(new SalaryNegotiation { Id = Guid.NewGuid(), ApplicationId = app.Id }, new CancellationToken(true)));
         for (var i = 0; i < 4; i++)
         {
             await service.AddAsync(new SalaryNegotiation { Id = Guid.NewGuid(), ApplicationId = app.Id });
@@ -83,6 +86,8 @@ public class RecordServiceTests
         var service = new NetworkingContactService(factory);
         var contact = new NetworkingContact { Id = Guid.NewGuid(), ContactName = "Kari", Company = "Acme", Role = "HR" };
         await service.AddAsync(contact);
+        await Assert.ThrowsAsync<DbUpdateException>(() => service.AddAsync(contact));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.AddAsync(new NetworkingContact { Id = Guid.NewGuid() }, new CancellationToken(true)));
         for (var i = 1; i < 30; i++)
         {
             await service.AddAsync(new NetworkingContact { Id = Guid.NewGuid(), ContactName = $"c{i}" });
