@@ -25,6 +25,16 @@ public class CvUploadTests(StubFixture stub) : IClassFixture<StubFixture>
             Task.FromResult(responses[Math.Min(Sends++, responses.Length - 1)]());
     }
 
+    /// <summary>Never answers; a send ends only when its token is cancelled.</summary>
+    private sealed class SilentHandler : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            throw new UnreachableException();
+        }
+    }
+
     private static Func<HttpResponseMessage> Status(HttpStatusCode code, TimeSpan? retryAfter = null, string body = "{}") => () =>
     {
         var response = new HttpResponseMessage(code) { Content = new StringContent(body) };
@@ -131,6 +141,19 @@ public class CvUploadTests(StubFixture stub) : IClassFixture<StubFixture>
         var refused = new ScriptedHandler(Status(HttpStatusCode.Created, body: """{"uri":"t1"}"""), Status(HttpStatusCode.UnprocessableEntity));
         var failed = await new TeamtailorCvUploadService(Config(), new HttpClient(refused)).UploadCandidateCvAsync("1", "cv.pdf", Cv());
         Assert.Equal((2, "Teamtailor upload request failed with status 422."), (refused.Sends, failed.ErrorMessage));
+    }
+
+    [Fact]
+    public async Task A_client_timeout_is_a_failed_result_and_only_the_callers_cancellation_throws()
+    {
+        var timedOut = await new TeamtailorCvUploadService(Config(), new HttpClient(new SilentHandler()) { Timeout = TimeSpan.FromMilliseconds(200) })
+            .UploadCandidateCvAsync("1", "cv.pdf", Cv());
+        Assert.False(timedOut.Success);
+        Assert.Contains("HttpClient.Timeout", timedOut.ErrorMessage);
+
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new TeamtailorCvUploadService(Config(), new HttpClient(new SilentHandler())).UploadCandidateCvAsync("1", "cv.pdf", Cv(), cancel.Token));
     }
 
     [Fact]

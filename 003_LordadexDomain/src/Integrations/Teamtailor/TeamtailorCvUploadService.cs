@@ -90,9 +90,10 @@ public sealed class TeamtailorCvUploadService : ITeamtailorCvUploadService, IExt
             // The ids are trimmed here, after the blank checks above.
             return await CreateUploadAsync(candidateId.Trim(), fileName.Trim(), transientResult.TransientUri, ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown so the general catch does not turn it into a failed result.
+            // The caller's cancellation is rethrown so the general catch does not turn it into a
+            // failed result; a client timeout, which is also an OperationCanceledException, is not.
             throw;
         }
         catch (Exception ex)
