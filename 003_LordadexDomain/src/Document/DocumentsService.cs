@@ -1115,6 +1115,7 @@ namespace Lordadex.Domain.Document
                     return;
                 }
 
+                var migratedSourcePaths = new List<string>();
                 foreach (var doc in docs)
                 {
                     var relPath = doc.StorageRelPath;
@@ -1141,10 +1142,10 @@ namespace Lordadex.Domain.Document
                         // keeps its old path and plain file.
                         doc.StorageRelPath = newRelPath;
                         doc.UpdatedAtUtc = DateTime.UtcNow;
-                        // The plain source is deleted before SaveChanges. If saving then fails,
-                        // the rows still point at the deleted plain paths, while the encrypted
-                        // copies stay on disk.
-                        TryDelete(sourcePath);
+                        // The plain source is deleted only after SaveChanges. If saving fails, the
+                        // rows keep their plain paths and plain files, and the next run encrypts
+                        // them again over the copies left on disk.
+                        migratedSourcePaths.Add(sourcePath);
                     }
                     catch (Exception ex)
                     {
@@ -1156,6 +1157,7 @@ namespace Lordadex.Domain.Document
                 }
 
                 db.SaveChanges();
+                migratedSourcePaths.ForEach(TryDelete);
                 // Only a run that reaches SaveChanges marks the check as done. A document that
                 // failed inside the loop is not retried in this process.
                 Interlocked.Exchange(ref _migrationState, 2);
