@@ -27,7 +27,7 @@ namespace Lordadex.Domain.Document
         private static readonly ILogger Logger = AppLogger.CreateLogger<DocumentsService>();
         private const string EncryptedExtension = ".kenc";
         private const string ExternalUploadStatusPrefix = "upload:";
-        private static int _migrationState;
+        private int _migrationState;
         private readonly DocumentsOptions _options;
         private readonly ILicenseLimitService _licenseLimitService;
         private readonly string _legacyStorageRoot;
@@ -1087,10 +1087,10 @@ namespace Lordadex.Domain.Document
 
         private void EnsureEncryptedStorage()
         {
-            // Runs the storage check at most once at a time across all instances, since the state
-            // field is static. 0 means not started or failed, 1 means in progress, 2 means done. A
-            // caller arriving while another thread holds state 1 returns at once without waiting,
-            // so it may run before the files are migrated.
+            // Runs the storage check at most once at a time per instance, so each instance checks
+            // the storage of its own database. 0 means not started or failed, 1 means in progress,
+            // 2 means done. A caller arriving while another thread holds state 1 returns at once
+            // without waiting, so it may run before the files are migrated.
             if (Interlocked.CompareExchange(ref _migrationState, 1, 0) != 0)
             {
                 return;
