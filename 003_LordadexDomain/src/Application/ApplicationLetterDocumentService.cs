@@ -201,7 +201,7 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
         // paragraphs changes the tree being walked.
         foreach (var contentControl in document.Descendants(WordNamespace + "sdt").ToList())
         {
-            var tag = contentControl.Element(WordNamespace + "sdtPr")?.Element(WordNamespace + "tag")?.Attribute(WordNamespace + "val")?.Value;
+            var tag = contentControl.Element(WordNamespace + "sdtPr")?.Element(WordNamespace + "tag")?.Attribute(WordNamespace + "val")?.Value?.Trim();
             if (string.IsNullOrWhiteSpace(tag) || !values.TryGetValue(tag, out var value)) continue;
             // With an explicit tag set only those tags take paragraphs; without one the Norwegian
             // and English default text tags do.
