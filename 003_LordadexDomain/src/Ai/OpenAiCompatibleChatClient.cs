@@ -77,10 +77,12 @@ public static class OpenAiCompatibleChatClient
 
         var trimmedEndpoint = endpoint.Trim().TrimEnd('/');
         // An endpoint that already names a deployment path is kept as is and only gets the
-        // api-version query, so the deployment argument is ignored in that case.
+        // api-version query when it has none, so the deployment argument is ignored in that case.
         if (trimmedEndpoint.Contains("/openai/deployments/", StringComparison.OrdinalIgnoreCase))
         {
-            return trimmedEndpoint + "?api-version=" + apiVersion;
+            return trimmedEndpoint.Contains("api-version=", StringComparison.OrdinalIgnoreCase)
+                ? trimmedEndpoint
+                : trimmedEndpoint + "?api-version=" + apiVersion;
         }
 
         return $"{trimmedEndpoint}/openai/deployments/{deployment.Trim()}/chat/completions?api-version={apiVersion}";
