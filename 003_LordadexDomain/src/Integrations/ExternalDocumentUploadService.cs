@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-/// path: Lordadex.Domain/Integrations/ExternalDocumentUploadService.cs
 namespace Lordadex.Domain.Integrations;
 
 public sealed class ExternalDocumentUploadService:IExternalDocumentUploadService

@@ -3,7 +3,6 @@ using System.Linq;
 using Lordadex.Domain.Integrations.Teamtailor;
 using Lordadex.Domain.Integrations.Webcruiter;
 
-/// path: Lordadex.Domain/Integrations/IntegrationsConfig.cs
 namespace Lordadex.Domain.Integrations;
 
 public sealed class IntegrationsConfig

@@ -1,6 +1,5 @@
 using System;
 
-/// path: Lordadex.Domain/Interviewlog/InterviewRow.cs
 namespace Lordadex.Domain.Interviewlog;
 
 public sealed class InterviewRow

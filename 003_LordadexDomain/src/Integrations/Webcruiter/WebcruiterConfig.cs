@@ -1,4 +1,3 @@
-/// path: Lordadex.Domain/Integrations/Webcruiter/WebcruiterConfig.cs
 namespace Lordadex.Domain.Integrations.Webcruiter;
 
 /// <summary>

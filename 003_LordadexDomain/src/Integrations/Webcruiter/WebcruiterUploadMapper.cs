@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Lordadex.Domain.Integrations.Webcruiter.Contracts.V1;
 
-/// path: Lordadex.Domain/Integrations/Webcruiter/WebcruiterUploadMapper.cs
 namespace Lordadex.Domain.Integrations.Webcruiter;
 
 internal static class WebcruiterUploadMapper
