@@ -56,7 +56,7 @@ public sealed class DashboardService : BaseService, IDashboardService
             a => a.Outcome == null,
             ct);
 
-        var folg = await db.Applications.CountAsync(
+        var followUp = await db.Applications.CountAsync(
             a => a.Outcome == null
               && a.UpdatedAtUtc < followUpCutoffUtc,
             ct);
@@ -68,7 +68,7 @@ public sealed class DashboardService : BaseService, IDashboardService
 
         // Applications with an open dated task are left out here because they already appear
         // through their task rows, which keeps them from being listed twice.
-        var foligaApps = await db.Applications.AsNoTracking()
+        var followUpApplications = await db.Applications.AsNoTracking()
             .Where(a => a.Outcome == null
                      && a.UpdatedAtUtc < followUpCutoffUtc
                      && !a.CaseTasks.Any(t => t.CompletedAtUtc == null && t.DueDateUtc != null))
@@ -84,8 +84,8 @@ public sealed class DashboardService : BaseService, IDashboardService
             })
             .ToListAsync(ct);
 
-        var rows = new List<DashboardRowDto>(foligaApps.Count);
-        foreach (var x in foligaApps)
+        var rows = new List<DashboardRowDto>(followUpApplications.Count);
+        foreach (var x in followUpApplications)
         {
             // Whole days are rounded down, so 2.9 days ago gives 2.
             var daysAgo = (int)Math.Floor((nowUtc - x.UpdatedAtUtc).TotalDays);
@@ -182,13 +182,13 @@ public sealed class DashboardService : BaseService, IDashboardService
             Logger.LogInformation(
                 "Loaded dashboard snapshot. Active {ActiveCount}, follow-up {FollowUpCount}, updated {UpdatedCount}, rows {RowCount}.",
                 active,
-                folg,
+                followUp,
                 recent,
                 ordered.Count);
 
         return new DashboardSnapshotDto(
             Active: active,
-            FollowUp: folg,
+            FollowUp: followUp,
             Recent: recent,
             Rows: ordered);
     }
