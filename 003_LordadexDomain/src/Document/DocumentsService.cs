@@ -296,13 +296,12 @@ namespace Lordadex.Domain.Document
             var createdAt = DateTime.UtcNow;
             var id = Guid.NewGuid();
             var ext = Path.GetExtension(originalFileName);
-            // Despite its name, this holds the relative file path, not a directory. Example: a Cv
-            // import of "cv.pdf" with a given id gives "cv/{id}.pdf.kenc". The fresh Guid keeps it
-            // unique.
-            var relDir = Path.Combine(docType.ToString().ToLowerInvariant(), $"{id}{ext}{EncryptedExtension}");
+            // Example: a Cv import of "cv.pdf" with a given id gives "cv/{id}.pdf.kenc". The fresh
+            // Guid keeps it unique.
+            var relPath = Path.Combine(docType.ToString().ToLowerInvariant(), $"{id}{ext}{EncryptedExtension}");
             var root = _scopedStorageRoot;
             Directory.CreateDirectory(root);
-            var fullPath = Path.Combine(root, relDir);
+            var fullPath = Path.Combine(root, relPath);
             // Encrypting into a uniquely named temp file and then moving it means the final path
             // never holds a partly written file.
             var tempPath = fullPath + $".{Guid.NewGuid():N}.tmp";
@@ -355,7 +354,7 @@ namespace Lordadex.Domain.Document
                 MimeType = ResolveMimeType(docType, originalFileName, snapshotType),
                 SizeBytes = sourceContent.Length,
                 Sha256 = sha256,
-                StorageRelPath = relDir,
+                StorageRelPath = relPath,
                 CreatedAtUtc = createdAt,
                 UpdatedAtUtc = createdAt
             };
