@@ -71,12 +71,12 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
             AuthHeaderName: isAzure ? "api-key" : "Authorization",
             ResponseFormat: responseFormat);
 
-        var first = await OpenAiCompatibleChatClient.SendAsync(httpClient, chatRequest, cancellationToken).ConfigureAwait(false);
+        var result = await OpenAiCompatibleChatClient.SendAsync(httpClient, chatRequest, cancellationToken).ConfigureAwait(false);
 
         // Only a schema request is retried, and only once; a failed retry is returned as it
         // stands.
         if (request.OutputSchema is not null &&
-            StructuredOutputFallback.ShouldRetryWithoutSchema(first.IsSuccess, first.StatusCode))
+            StructuredOutputFallback.ShouldRetryWithoutSchema(result.IsSuccess, result.StatusCode))
         {
             // The retry keeps every other field and swaps only the format for plain json_object.
             var retryRequest = chatRequest with
@@ -84,20 +84,20 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
                 ResponseFormat = new JsonObject { ["type"] = "json_object" }
             };
 
-            first = await OpenAiCompatibleChatClient.SendAsync(httpClient, retryRequest, cancellationToken)
+            result = await OpenAiCompatibleChatClient.SendAsync(httpClient, retryRequest, cancellationToken)
                 .ConfigureAwait(false);
         }
 
         return new AiChatResponse(
-            first.IsSuccess,
-            first.Content,
-            first.StatusCode,
-            first.IsSuccess ? null : $"AI request failed with status {first.StatusCode}.",
-            first.FinishReason,
-            first.PromptTokens,
-            first.CompletionTokens,
-            first.TotalTokens,
-            first.ResponseBody);
+            result.IsSuccess,
+            result.Content,
+            result.StatusCode,
+            result.IsSuccess ? null : $"AI request failed with status {result.StatusCode}.",
+            result.FinishReason,
+            result.PromptTokens,
+            result.CompletionTokens,
+            result.TotalTokens,
+            result.ResponseBody);
     }
 }
 
