@@ -21,7 +21,7 @@ public sealed class AnthropicChatProvider : IAiChatProvider
         };
 
         var endpoint = string.IsNullOrWhiteSpace(config.Endpoint)
-            ? "https://api.anthropic.com/v1/messages"
+            ? AnthropicMessagesClient.DefaultEndpoint
             : config.Endpoint!.Trim();
 
         var providerRequest = new AnthropicMessagesRequest(

@@ -3,7 +3,7 @@ namespace Lordadex.Domain.Ai;
 public sealed class GeminiChatProvider : IAiChatProvider
 {
     public bool CanHandle(string providerName)
-        => string.Equals(providerName, "Gemini", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(providerName, AiProviders.Gemini, StringComparison.OrdinalIgnoreCase);
 
     public async Task<AiChatResponse> SendAsync(AiChatConfig config, string apiKey, AiChatRequest request, CancellationToken cancellationToken = default)
     {
@@ -14,7 +14,7 @@ public sealed class GeminiChatProvider : IAiChatProvider
             Timeout = TimeSpan.FromSeconds(config.TimeoutSeconds),
         };
         var endpoint = string.IsNullOrWhiteSpace(config.Endpoint)
-            ? "https://generativelanguage.googleapis.com/v1beta/models"
+            ? GeminiGenerateContentClient.DefaultBaseEndpoint
             : config.Endpoint.Trim();
         var providerRequest = new GeminiGenerateContentRequest(
             endpoint,

@@ -9,7 +9,7 @@ namespace Lordadex.Domain.Ai;
 public sealed class OllamaChatProvider : IAiChatProvider
 {
     public bool CanHandle(string providerName)
-        => string.Equals(providerName, "Ollama", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(providerName, AiProviders.Ollama, StringComparison.OrdinalIgnoreCase);
 
     public async Task<AiChatResponse> SendAsync(
         AiChatConfig config,
@@ -25,7 +25,7 @@ public sealed class OllamaChatProvider : IAiChatProvider
         };
 
         var endpoint = string.IsNullOrWhiteSpace(config.Endpoint)
-            ? "http://localhost:11434/api/generate"
+            ? OllamaGenerateClient.DefaultEndpoint
             : config.Endpoint.Trim();
 
         // A schema takes priority; plain "json" is used only when no schema was given but JSON is

@@ -11,8 +11,8 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
 {
     public bool CanHandle(string providerName)
     {
-        return string.Equals(providerName, "OpenAI", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(providerName, "AzureOpenAI", StringComparison.OrdinalIgnoreCase);
+        return string.Equals(providerName, AiProviders.OpenAi, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(providerName, AiProviders.AzureOpenAi, StringComparison.OrdinalIgnoreCase);
     }
 
     public async Task<AiChatResponse> SendAsync(
@@ -28,13 +28,13 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
             Timeout = TimeSpan.FromSeconds(config.TimeoutSeconds)
         };
 
-        var isAzure = string.Equals(config.Provider, "AzureOpenAI", StringComparison.OrdinalIgnoreCase);
+        var isAzure = string.Equals(config.Provider, AiProviders.AzureOpenAi, StringComparison.OrdinalIgnoreCase);
         // Azure builds its URL from endpoint, model and API version; OpenAI uses the configured
         // endpoint trimmed, or the public one when blank.
         var endpoint = isAzure
             ? OpenAiCompatibleChatClient.BuildAzureChatCompletionsEndpoint(config.Endpoint, config.Model, config.ApiVersion)
             : string.IsNullOrWhiteSpace(config.Endpoint)
-                ? "https://api.openai.com/v1/chat/completions"
+                ? OpenAiCompatibleChatClient.DefaultOpenAiChatCompletionsEndpoint
                 : config.Endpoint.Trim();
 
         // Stays null when neither a schema nor JSON is asked for, so the request carries no
@@ -68,7 +68,7 @@ public sealed class OpenAiCompatibleChatProvider : IAiChatProvider
             request.Temperature,
             request.MaxTokens,
             IncludeModelInBody: !isAzure,
-            AuthHeaderName: isAzure ? "api-key" : "Authorization",
+            AuthHeaderName: isAzure ? OpenAiCompatibleChatClient.AzureApiKeyHeaderName : "Authorization",
             ResponseFormat: responseFormat);
 
         var result = await OpenAiCompatibleChatClient.SendAsync(httpClient, chatRequest, cancellationToken).ConfigureAwait(false);
