@@ -1103,9 +1103,9 @@ namespace Lordadex.Domain.Document
                 // root first. After that, later reads and opens find them under the scoped root.
                 EnsureScopedStorageForEncryptedDocuments(db);
                 // Selects rows whose stored path does not end in the encrypted extension, compared
-                // case-insensitively. This pattern must stay in step with EncryptedExtension.
+                // case-insensitively.
                 var docs = db.Documents
-                    .Where(d => !string.IsNullOrWhiteSpace(d.StorageRelPath) && !EF.Functions.Like(d.StorageRelPath.ToLower(), "%.kenc"))
+                    .Where(d => !string.IsNullOrWhiteSpace(d.StorageRelPath) && !EF.Functions.Like(d.StorageRelPath.ToLower(), "%" + EncryptedExtension))
                     .ToList();
                 if (docs.Count == 0)
                 {
@@ -1177,7 +1177,7 @@ namespace Lordadex.Domain.Document
         {
             var encryptedDocPaths = db.Documents
                 .AsNoTracking()
-                .Where(d => !string.IsNullOrWhiteSpace(d.StorageRelPath) && EF.Functions.Like(d.StorageRelPath.ToLower(), "%.kenc"))
+                .Where(d => !string.IsNullOrWhiteSpace(d.StorageRelPath) && EF.Functions.Like(d.StorageRelPath.ToLower(), "%" + EncryptedExtension))
                 .Select(d => d.StorageRelPath)
                 .ToList();
 
