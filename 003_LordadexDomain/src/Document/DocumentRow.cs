@@ -1,4 +1,5 @@
 using System;
+using Lordadex.Shared;
 
 namespace Lordadex.Domain.Document
 {
@@ -25,7 +26,7 @@ namespace Lordadex.Domain.Document
             get
                 => UpdatedAtUtc
                        .ToLocalTime()
-                       .ToString("yyyy-MM-dd HH:mm"); // utan sekunder
+                       .ToString(Formats.FormatDateTime); // utan sekunder
         }
 
         // Backwards-compatible alias

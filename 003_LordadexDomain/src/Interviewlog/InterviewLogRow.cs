@@ -1,5 +1,6 @@
 using Lordadex.Data.Entities;
 using System.ComponentModel;
+using Lordadex.Shared;
 
 namespace Lordadex.Domain.Interviewlog
 {
@@ -15,7 +16,7 @@ namespace Lordadex.Domain.Interviewlog
         /// </summary>
         [Browsable(false)]
         public string DateLocal =>
-            DateUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+            DateUtc?.ToLocalTime().ToString(Formats.FormatDateTime) ?? string.Empty;
 
         public string? Company { get; set; }
         public string? RoleTitle { get; set; }
@@ -33,7 +34,7 @@ namespace Lordadex.Domain.Interviewlog
 
         [Browsable(false)]
         public string NextStepDueLocal =>
-            NextStepDueAtUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+            NextStepDueAtUtc?.ToLocalTime().ToString(Formats.FormatDateTime) ?? string.Empty;
 
         /// <summary>
         /// Hidden from the grid because it is bookkeeping, not user data.

@@ -1,4 +1,5 @@
 using System;
+using Lordadex.Shared;
 
 namespace Lordadex.Domain.Interviewlog;
 
@@ -13,7 +14,7 @@ public sealed class InterviewRow
     /// gives an empty string rather than null.
     /// </summary>
     public string DateLocal =>
-        DateUtc.HasValue ? DateUtc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : string.Empty;
+        DateUtc.HasValue ? DateUtc.Value.ToLocalTime().ToString(Formats.FormatDateTime) : string.Empty;
 
     public int? RoundNumber { get; set; }
     public string Type { get; set; } = string.Empty;
@@ -28,7 +29,7 @@ public sealed class InterviewRow
     /// </summary>
     public string NextStepDueLocal =>
         NextStepDueAtUtc.HasValue
-            ? NextStepDueAtUtc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm")
+            ? NextStepDueAtUtc.Value.ToLocalTime().ToString(Formats.FormatDateTime)
             : string.Empty;
 
     public DateTime UpdatedAtUtc { get; set; }

@@ -1,3 +1,5 @@
+using Lordadex.Shared;
+
 namespace Lordadex.Domain.NetworkContact
 {
     public sealed class NetworkingContactRow
@@ -17,7 +19,7 @@ namespace Lordadex.Domain.NetworkContact
             {
                 // A missing date shows as an empty string, not a placeholder.
                 if (LastContactUtc is not null)
-                    return LastContactUtc.Value.ToLocalTime().ToString("yyyy-MM-dd");
+                    return LastContactUtc.Value.ToLocalTime().ToString(Formats.FormatDate);
                 else
                     return string.Empty;
 
@@ -32,7 +34,7 @@ namespace Lordadex.Domain.NetworkContact
             get
             {
                 if (NextContactUtc is not null)
-                    return NextContactUtc.Value.ToLocalTime().ToString("yyyy-MM-dd");
+                    return NextContactUtc.Value.ToLocalTime().ToString(Formats.FormatDate);
                 else
                     return string.Empty;
 

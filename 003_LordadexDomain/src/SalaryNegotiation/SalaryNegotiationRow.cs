@@ -1,4 +1,5 @@
 using System;
+using Lordadex.Shared;
 
 namespace Lordadex.Domain.SalaryNegotiation;
 
@@ -32,13 +33,13 @@ public sealed class SalaryNegotiationRow
     /// machine's time zone and treats an Unspecified kind as UTC.
     /// </summary>
     public string OfferDateLocal =>
-        OfferDateUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+        OfferDateUtc?.ToLocalTime().ToString(Formats.FormatDateTime) ?? string.Empty;
 
     public string AcceptedAtLocal =>
-        AcceptedAtUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+        AcceptedAtUtc?.ToLocalTime().ToString(Formats.FormatDateTime) ?? string.Empty;
 
     public string RejectedAtLocal =>
-        RejectedAtUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+        RejectedAtUtc?.ToLocalTime().ToString(Formats.FormatDateTime) ?? string.Empty;
 
     public Guid ApplicationId { get; init; }
     /// <summary>
