@@ -3,6 +3,7 @@ using Lordadex.Data.Entities;
 using Lordadex.Domain.Licensing;
 using Lordadex.Licensing;
 using Lordadex.Logging;
+using Lordadex.Shared;
 using Lordadex.SharedResources;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -76,9 +77,9 @@ public class CaseTaskService : BaseService, ICaseTaskService
                 // or a differently cased status, gets 9 and sorts after all known statuses. For
                 // example, "Levert" maps to 2 and "levert" maps to 9.
                 var sort = x.Status == Resource1.DefaultStatusPlanlagt ? 0 :
-                    x.Status == "Pågår" ? 1 :
-                    x.Status == "Levert" ? 2 :
-                    x.Status == "Ferdig" ? 3 : 9;
+                    x.Status == Texts.Pågår ? 1 :
+                    x.Status == Texts.Levert ? 2 :
+                    x.Status == Texts.Ferdig ? 3 : 9;
 
                 if (Logger.IsEnabled(LogLevel.Trace))
                 {
@@ -306,7 +307,7 @@ public class CaseTaskService : BaseService, ICaseTaskService
     /// null status is never complete.
     /// </summary>
     private static bool IsCompletedStatus(string? status)
-        => string.Equals(status?.Trim(), "Ferdig", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(status?.Trim(), Texts.Ferdig, StringComparison.OrdinalIgnoreCase);
 
     public async Task<bool> DeleteCaseTaskAsync(Guid caseTaskId)
     {

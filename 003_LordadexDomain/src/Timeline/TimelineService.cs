@@ -1,6 +1,7 @@
 using Lordadex.Data;
 using Lordadex.Data.Entities;
 using Lordadex.Logging;
+using Lordadex.Shared;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -100,8 +101,8 @@ public sealed class TimelineService : BaseService, ITimelineService
                     Title = "Lønn: " + x.Status,
                     Details = string.Format("{0}: {1} / {2}: {3}", new object?[]
                     {
-                        "Tilbud", x.OfferSalaryNok ?? "-",
-                        "Mål", x.TargetSalaryNok ?? "-"
+                        Texts.Tilbud, x.OfferSalaryNok ?? "-",
+                        Texts.Mål, x.TargetSalaryNok ?? "-"
                     }),
                     Link = null,
                     SourceId = x.Id
