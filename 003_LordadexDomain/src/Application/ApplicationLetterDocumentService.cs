@@ -52,15 +52,15 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
             var templateContent = _templateStore.Load(templateId);
             var dataValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
-                ["ApplicationText"] = draftText.Trim(),
-                ["EmployerName"] = application.JobPosting.Company ?? string.Empty,
-                ["JobTitle"] = application.JobPosting.Title ?? string.Empty,
-                ["SourceProvider"] = application.JobPosting.SourceProvider ?? application.Channel ?? string.Empty,
-                ["ApplicationDate"] = DateTime.Today.ToString("dd.MM.yyyy"),
-                ["Location"] = application.JobPosting.Location ?? string.Empty,
-                ["DeadlineDate"] = application.JobPosting.DeadlineDate?.ToString("dd.MM.yyyy") ?? string.Empty,
-                ["JobUrl"] = application.JobPosting.Url ?? string.Empty,
-                ["Empty"] = string.Empty
+                [ApplicationLetterMergeFields.ApplicationText] = draftText.Trim(),
+                [ApplicationLetterMergeFields.EmployerName] = application.JobPosting.Company ?? string.Empty,
+                [ApplicationLetterMergeFields.JobTitle] = application.JobPosting.Title ?? string.Empty,
+                [ApplicationLetterMergeFields.SourceProvider] = application.JobPosting.SourceProvider ?? application.Channel ?? string.Empty,
+                [ApplicationLetterMergeFields.ApplicationDate] = DateTime.Today.ToString("dd.MM.yyyy"),
+                [ApplicationLetterMergeFields.Location] = application.JobPosting.Location ?? string.Empty,
+                [ApplicationLetterMergeFields.DeadlineDate] = application.JobPosting.DeadlineDate?.ToString("dd.MM.yyyy") ?? string.Empty,
+                [ApplicationLetterMergeFields.JobUrl] = application.JobPosting.Url ?? string.Empty,
+                [ApplicationLetterMergeFields.Empty] = string.Empty
             };
             // An empty mapping set falls back to the built-in defaults; a non-empty set replaces
             // them entirely, so it must map its own fields.
@@ -69,7 +69,7 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
             // keyed by template tag. Two tags may share one data value, for example both job title
             // tags.
             var mapped = mappings.Where(mapping => dataValues.ContainsKey(mapping.Value)).ToDictionary(mapping => mapping.Key, mapping => dataValues[mapping.Value], StringComparer.OrdinalIgnoreCase);
-            var mappedApplicationTextTags = mappings.Where(mapping => string.Equals(mapping.Value, "ApplicationText", StringComparison.OrdinalIgnoreCase)).Select(mapping => mapping.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var mappedApplicationTextTags = mappings.Where(mapping => string.Equals(mapping.Value, ApplicationLetterMergeFields.ApplicationText, StringComparison.OrdinalIgnoreCase)).Select(mapping => mapping.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Without at least one text tag the letter body would never be placed, so generation
             // stops before the template is touched.
             if (mappedApplicationTextTags.Count == 0) return Failure(T("ApplicationLetterTemplateMappingMissingText", "Map at least one template field to application text."));
@@ -358,19 +358,19 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
     
     private static Dictionary<string, string> CreateDefaultMappings() => new(StringComparer.OrdinalIgnoreCase)
     {
-        ["Arbeidsgivers navn"] = "EmployerName",
-        ["arbeidsgiver"] = "EmployerName",
-        ["EmployerName"] = "EmployerName",
-        ["Kontaktperson"] = "Empty",
-        ["Stillingstittel1"] = "JobTitle",
-        ["Stillingstittel2"] = "JobTitle",
-        ["JobTitle"] = "JobTitle",
-        ["utlysningsmedium"] = "SourceProvider",
-        ["SourceProvider"] = "SourceProvider",
-        ["Dato"] = "ApplicationDate",
-        ["ApplicationDate"] = "ApplicationDate",
-        [ApplicationTextTag] = "ApplicationText",
-        ["ApplicationText"] = "ApplicationText"
+        ["Arbeidsgivers navn"] = ApplicationLetterMergeFields.EmployerName,
+        ["arbeidsgiver"] = ApplicationLetterMergeFields.EmployerName,
+        ["EmployerName"] = ApplicationLetterMergeFields.EmployerName,
+        ["Kontaktperson"] = ApplicationLetterMergeFields.Empty,
+        ["Stillingstittel1"] = ApplicationLetterMergeFields.JobTitle,
+        ["Stillingstittel2"] = ApplicationLetterMergeFields.JobTitle,
+        ["JobTitle"] = ApplicationLetterMergeFields.JobTitle,
+        ["utlysningsmedium"] = ApplicationLetterMergeFields.SourceProvider,
+        ["SourceProvider"] = ApplicationLetterMergeFields.SourceProvider,
+        ["Dato"] = ApplicationLetterMergeFields.ApplicationDate,
+        ["ApplicationDate"] = ApplicationLetterMergeFields.ApplicationDate,
+        [ApplicationTextTag] = ApplicationLetterMergeFields.ApplicationText,
+        ["ApplicationText"] = ApplicationLetterMergeFields.ApplicationText
     };
 
     private static ApplicationLetterDocumentResult Failure(string message) => new(false, null, null, false, message);
