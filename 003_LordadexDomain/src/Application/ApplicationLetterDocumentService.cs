@@ -139,8 +139,6 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
                 .Select(contentControl =>
                 {
                     var properties = contentControl.Element(WordNamespace + "sdtPr");
-                    // Tags are trimmed here but not in PopulatePart, so a tag with surrounding
-                    // spaces is listed yet may not match a mapping.
                     var tag = properties?.Element(WordNamespace + "tag")?.Attribute(WordNamespace + "val")?.Value?.Trim();
                     var alias = properties?.Element(WordNamespace + "alias")?.Attribute(WordNamespace + "val")?.Value?.Trim();
                     return string.IsNullOrWhiteSpace(tag) ? null : new ApplicationLetterTemplateField(tag, string.IsNullOrWhiteSpace(alias) ? tag : alias);
