@@ -348,10 +348,9 @@ public sealed class ApplicationLetterDocumentService(ILordadexDbFactory dbFactor
         var invalidChars = Path.GetInvalidFileNameChars();
         // Characters that are invalid in file names become '-', so a title like "A/B" gives
         // "Søknad - Company - A-B.docx".
-        var safeName = new string(("Søknad - " + company + " - " + title)
+        return new string(("Søknad - " + company + " - " + title)
             .Select(character => invalidChars.Contains(character) ? '-' : character)
             .ToArray()) + ".docx";
-        return safeName;
     }
     
     private static Dictionary<string, string> CreateDefaultMappings() => new(StringComparer.OrdinalIgnoreCase)
