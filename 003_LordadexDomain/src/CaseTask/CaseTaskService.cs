@@ -69,7 +69,7 @@ public class CaseTaskService : BaseService, ICaseTaskService
                 // Both the posting company and the posting title must be present for the readable
                 // label. If either one is missing, the label becomes the prefix followed by the
                 // ApplicationId.
-                var app = (x.PostingCompany != null && x.PostingTitle != null)
+                var applicationDisplay = (x.PostingCompany != null && x.PostingTitle != null)
                     ? $"{x.PostingCompany}{Resource1.CompanyTitleSeparator}{x.PostingTitle}"
                     : $"{Resource1.ApplikasjonPrefix}{x.ApplicationId}";
 
@@ -92,7 +92,7 @@ public class CaseTaskService : BaseService, ICaseTaskService
                 return new CaseTaskListItem(
                     x.Id,
                     x.ApplicationId,
-                    app,
+                    applicationDisplay,
                     x.Company ?? string.Empty,
                     x.RoleTitle ?? string.Empty,
                     x.TaskName,
