@@ -78,10 +78,10 @@ public static class LordadexDb
             }
 
             // Run the migration on a dedicated context and always dispose it.
-            using var owner = Create(dbPath);
+            using var db = Create(dbPath);
             // Creates the file and schema when absent and otherwise applies only migrations not
             // yet recorded.
-            owner.Database.Migrate();
+            db.Database.Migrate();
         }
         catch (Exception ex)
         {
